@@ -201,6 +201,7 @@ namespace Thermo.Chromeleon.WatsonGateway
             {
                 if (!LoadXMLIntoDoc(m_AutoSamplerFilename))
                 {
+                    ErrorMsg = "Failed reading Autosampler formats from: " + m_AutoSamplerFilename;
                     return false;
                 }
                 else
@@ -213,10 +214,6 @@ namespace Thermo.Chromeleon.WatsonGateway
                         AutoSamplerPlateFormats.Add(asFormat);
                     }
                 }
-                // This message is set on the success path and is left in ErrorMsg even when true
-                // is returned; callers only read ErrorMsg after a false result.
-                ErrorMsg = "Failed reading Autosampler formats from: " + m_AutoSamplerFilename;
-
                 // Read the tool parameters
                 XmlNodeList paramNodes = m_AutoSamplerFormatDoc.GetElementsByTagName("ParameterValues");
                 // Parameters are read from anywhere in the document, regardless of which
@@ -387,9 +384,9 @@ namespace Thermo.Chromeleon.WatsonGateway
 
             if (xmlNode != null)
             {
-                // Every child element is treated as a plate entry; missing PLATENUM or TEXT
+                // Each TextValue of the AttachedPlateList is a plate entry; missing PLATENUM or TEXT
                 // attributes give an entry with PlateNum -1 or empty text.
-                foreach (XmlElement childNode in xmlNode.ChildNodes)
+                foreach (XmlElement childNode in xmlNode.SelectNodes("AttachedPlateList/TextValue"))
                 {
                     m_UPlateFormats.Add(new UPlateFormat(childNode.GetAttribute("PLATENUM"), childNode.GetAttribute("TEXT")));
                 }

@@ -33,6 +33,12 @@ namespace Thermo.Chromeleon.WatsonGateway
         internal const string InterfaceId = "938C3C64-0A31-48E7-A53B-A7312CBAFBC2";
         internal const string EventsId = "0E83EFE3-00C0-448A-8CA3-F641EF4E400C";
 
+        /// <summary>
+        /// The HRESULTs that CMGatewayClassFactory fails with.
+        /// </summary>
+        internal const int CLASS_E_NOAGGREGATION = unchecked((int)0x80040110);
+        internal const int E_NOINTERFACE = unchecked((int)0x80004002);
+
         private ChromeleonSdkHelper m_Helper;
         private XmlDocument m_LIMLDocument;
         // Root Element of XML Document for method being processed

@@ -22,6 +22,16 @@ namespace Thermo.Chromeleon.WatsonGateway
     bool GetResultsXML(ref string as_XML);
   }
 
+  /// <summary>
+  /// Source interface of the gateway's events. The gateway raises no events, so it has no members.
+  /// </summary>
+  [Guid(ChromeleonGateway.EventsId)]
+  [ComVisible(true)]
+  [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+  public interface IChromeleonGatewayEvents
+  {
+  }
+
 
   [ComImport]
   [ComVisible(false)]

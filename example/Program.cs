@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -126,15 +127,17 @@ namespace Thermo.Chromeleon.WatsonGateway.Example
             }
 
             MethodInfo entryPoint = Assembly.LoadFrom(server).EntryPoint;
-            var serverThread = new Thread(() => entryPoint.Invoke(null, new object[] { new string[0] })) { IsBackground = true };
+            var serverThread = new Thread(() => entryPoint.Invoke(null, new object[] { new string[0] }));
             serverThread.Start();
 
             bool succeeded = RunSteps(args, steps);
             if (!serverThread.Join(SERVER_END_TIMEOUT))
             {
                 // Mono never collects an object that it handed out through COM, so there the
-                // gateway's finalizer, which unlocks the server, does not run before the process ends.
+                // gateway's finalizer, which unlocks the server, does not run, and the runtime would
+                // wait for the server's thread at exit: the process is ended instead.
                 Console.Error.WriteLine("The server did not end within {0} ms.", SERVER_END_TIMEOUT);
+                Process.GetCurrentProcess().Kill();
             }
 
             return succeeded ? 0 : 1;

@@ -109,7 +109,8 @@ namespace Thermo.Chromeleon.WatsonGateway.Example
 
         private static int ShowLocalServer()
         {
-            Console.WriteLine(LocalServer() != null ? "LocalServer32: " + LocalServer() : "No LocalServer32 is registered for " + s_Class.GUID.ToString("B"));
+            string server = LocalServer();
+            Console.WriteLine(server != null ? "LocalServer32: " + server : "No LocalServer32 is registered for " + s_Class.GUID.ToString("B"));
             return 0;
         }
 

@@ -188,9 +188,8 @@ namespace Thermo.Chromeleon.WatsonGateway
         {
             try
             {
-                // Returning here runs the finally block, which depends on m_LIMLDocument; a
-                // failure before the document is created, or a null one from an earlier call,
-                // makes the finally throw.
+                // Returning here runs the finally block; with no document loaded it hands the
+                // caller's XML back unchanged.
                 if (!LoadXMLIntoDoc(as_XML)) { return false; }
 
                 if (!ChromeleonSdkHelper.IsLoggedOn)
@@ -242,11 +241,11 @@ namespace Thermo.Chromeleon.WatsonGateway
                 // from finally and the caller does not get the updated XML.
                 if (m_DebugMode)
                 {
-                    m_LIMLDocument.Save(m_SaveDirectory + "CreateSeqStep1.xml");
+                    m_LIMLDocument?.Save(m_SaveDirectory + "CreateSeqStep1.xml");
                 }
 
                 // Always return the method xml so that Watson can do it's processing at the end.
-                as_XML = m_LIMLDocument.OuterXml;
+                as_XML = m_LIMLDocument?.OuterXml ?? as_XML;
             }
         }
 
@@ -332,11 +331,11 @@ namespace Thermo.Chromeleon.WatsonGateway
             }
             finally
             {
-                as_XML = m_LIMLDocument.OuterXml;
+                as_XML = m_LIMLDocument?.OuterXml ?? as_XML;
 
                 if (m_DebugMode)
                 {
-                    m_LIMLDocument.Save(m_SaveDirectory + "CreateSeqStep2.xml");
+                    m_LIMLDocument?.Save(m_SaveDirectory + "CreateSeqStep2.xml");
                 }
             }
         }
@@ -436,12 +435,16 @@ namespace Thermo.Chromeleon.WatsonGateway
 
                 string sequence = ChromeleonSdkHelper.CreateSequence(instrument, eworkflow, studyName, id, samples);
 
-                // A null sequence still returns true, with no sequence element added to the
-                // response.
+                // A null sequence means that the instrument could not be connected or controlled.
                 if (sequence != null)
                 {
                     XmlUtilities.XmlCreateElement(m_XMLRunElement, SEQUENCE_FILE).InnerText =
                         string.Format(Resources.CMSequenceDisplayText, sequence);
+                }
+                else
+                {
+                    LogErrorMessage(Resources.InstrumentNotAvailable);
+                    return false;
                 }
 
                 return true;
@@ -453,11 +456,11 @@ namespace Thermo.Chromeleon.WatsonGateway
             }
             finally
             {
-                as_XML = m_LIMLDocument.OuterXml;
+                as_XML = m_LIMLDocument?.OuterXml ?? as_XML;
 
                 if (m_DebugMode)
                 {
-                    m_LIMLDocument.Save(m_SaveDirectory + "CreateSeqStep3.xml");
+                    m_LIMLDocument?.Save(m_SaveDirectory + "CreateSeqStep3.xml");
                 }
             }
         }
@@ -479,10 +482,10 @@ namespace Thermo.Chromeleon.WatsonGateway
                 if (m_DebugMode)
                 {
                     // Save Results parameter method for debugging
-                    m_LIMLDocument.Save(m_SaveDirectory + "ReqResultStep1.xml");
+                    m_LIMLDocument?.Save(m_SaveDirectory + "ReqResultStep1.xml");
                 }
 
-                as_XML = m_LIMLDocument.OuterXml;
+                as_XML = m_LIMLDocument?.OuterXml ?? as_XML;
             }
         }
 
@@ -530,10 +533,10 @@ namespace Thermo.Chromeleon.WatsonGateway
                 if (m_DebugMode)
                 {
                     // Save Results parameter method for debugging
-                    m_LIMLDocument.Save(m_SaveDirectory + "ReqResultStep2.xml");
+                    m_LIMLDocument?.Save(m_SaveDirectory + "ReqResultStep2.xml");
                 }
 
-                as_XML = m_LIMLDocument.OuterXml;
+                as_XML = m_LIMLDocument?.OuterXml ?? as_XML;
             }
         }
 
@@ -629,12 +632,12 @@ namespace Thermo.Chromeleon.WatsonGateway
             finally
             {
                 // Always set the results, so that error can be returned to LIMS
-                as_XML = m_LIMLDocument.OuterXml;
+                as_XML = m_LIMLDocument?.OuterXml ?? as_XML;
 
                 if (m_DebugMode)
                 {
                     // Save Results method for debugging
-                    m_LIMLDocument.Save(m_SaveDirectory + "ReqResultStep3.xml");
+                    m_LIMLDocument?.Save(m_SaveDirectory + "ReqResultStep3.xml");
                 }
             }
         }
@@ -686,8 +689,10 @@ namespace Thermo.Chromeleon.WatsonGateway
             catch (Exception ex)
             {
                 // Load failures are only logged, not written to the run element, because there may
-                // be no valid document to write into.
+                // be no valid document to write into. The document is dropped, so the steps neither
+                // return nor save a partial one, nor one from an earlier call.
                 s_Log.Error(ex);
+                m_LIMLDocument = null;
                 return false;
             }
         }

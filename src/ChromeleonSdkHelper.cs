@@ -232,8 +232,8 @@ namespace Thermo.Chromeleon.WatsonGateway
             ISequenceCreationContext seqCreationContext = CmSdk.GetItemFactory().CreateWorkflowRunContext();
 
             seqCreationContext.Instrument = instrument;
-            // The injection loop below reads sampleList by position, so the created sequence
-            // should have no more injections than there are samples.
+            // The injection loop below gives the samples, by position, to the first injections;
+            // any further ones that the workflow adds (standards or blanks) keep its values.
             seqCreationContext.NumberOfSamples = sampleList.Count;
 
             // Returns null when the connect times out or control cannot be taken, so callers must
@@ -265,7 +265,7 @@ namespace Thermo.Chromeleon.WatsonGateway
                         sequence.CustomFields.Add(WATSON_RUN, WATSON_ID_DESC, stringType, runNumber);
 
                         int i = 0;
-                        foreach (IInjection inj in sequence.Injections)
+                        foreach (IInjection inj in sequence.Injections.Take(sampleList.Count))
                         {
                             // SetSampleName rethrows, so a failed rename abandons the scope. The
                             // other setters only log, and that injection keeps the value from the

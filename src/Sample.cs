@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 using Thermo.Chromeleon.Sdk.Interfaces.Data;
 using Thermo.Chromeleon.WatsonGateway.Properties;
@@ -72,9 +73,12 @@ namespace Thermo.Chromeleon.WatsonGateway
       if(!(Double.TryParse(injVol, out InjectionVolume) && (InjectionVolume > 0)))
         errorMsg = Resources.InjectionVolumeInvalid;
 
-      DilutionFactor = xmlSampleNode.XmlGetElementByName("Dilution", out positionElement)
-                         ? Convert.ToDouble(positionElement.InnerText)
-                         : Convert.ToDouble(0);
+      // The dilution is XML data, so it is read with the invariant culture; one that is not a
+      // number sets the error.
+      if(!xmlSampleNode.XmlGetElementByName("Dilution", out positionElement))
+        DilutionFactor = Convert.ToDouble(0);
+      else if(!Double.TryParse(positionElement.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out DilutionFactor))
+        errorMsg = Resources.DilutionInvalid;
       Level = xmlSampleNode.XmlGetElementByName("Level", out positionElement)
                 ? positionElement.InnerText
                 : String.Empty;

@@ -1,7 +1,9 @@
 using System;
 using System.Configuration;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml;
 using Xunit;
 
@@ -17,11 +19,11 @@ namespace Thermo.Chromeleon.WatsonGateway.Tests
 
         private const string Content = @"<CdsServer>
   <Instrument Name='LC1' Server='is1' Positions='RA1 RA2' />
-  <Instrument Name='LC2' Server='is1' />
+  <Instrument Name='LC2' Server='is1' CanTakeControl='false' />
   <Instrument Name='LC3' Server='is2' />
   <DataVaultServer Name='cds1'>
     <DataVault Name='DV1'>
-      <Workflow Name='Assay' Instruments='LC1,LC2' Components='Caffeine,Theobromine' Channel='UV' SequenceFolder='Data' />
+      <Workflow Name='Assay' Instruments='LC1,LC2' Components='Caffeine,Theobromine' Channel='UV' SequenceFolder='Data' Blanks='1' />
       <Folder Name='Data'>
         <Sequence Name='Done' DefaultChannel='UV'>
           <CustomField Name='Watson Study' Value='S1' /><CustomField Name='Watson Run' Value='7' />
@@ -44,7 +46,7 @@ namespace Thermo.Chromeleon.WatsonGateway.Tests
 
         private const string Samples =
             "<Sample ItemName='1' SampleType='STANDARD' LimsName='STD-1'><Plate PlateNumber='1' RowNumber='2' ColNumber='3' OrderNumber='1' /><Dilution>2</Dilution><Level>L1</Level></Sample>" +
-            "<Sample ItemName='2' SampleType='QC' LimsName='QC-1'><Plate PlateNumber='2' RowNumber='1' ColNumber='1' OrderNumber='2' /><Dilution>1</Dilution><Level>L2</Level></Sample>" +
+            "<Sample ItemName='2' SampleType='QC' LimsName='QC-1'><Plate PlateNumber='2' RowNumber='1' ColNumber='1' OrderNumber='2' /><Dilution>0.5</Dilution><Level>L2</Level></Sample>" +
             "<Sample ItemName='3' SampleType='CONTROL' LimsName='BLK-1'><Plate PlateNumber='1' RowNumber='1' ColNumber='4' OrderNumber='3' /></Sample>";
 
         internal const string LC1 = "Instrument LC1 on is1";
@@ -177,9 +179,13 @@ namespace Thermo.Chromeleon.WatsonGateway.Tests
         [Fact]
         public void CreateStep3MakesTheSequenceOnTheServer()
         {
+            // The user types the injection volume in their culture; the dilutions are XML data.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
             var gateway = new ChromeleonGateway();
-            string xml = CreateUpToStep3(gateway);
+            string xml = CreateUpToStep3(gateway, "2,5");
             XmlElement run = Call(gateway.SubmitSequenceXML, ref xml, true);
+            Thread.CurrentThread.CurrentCulture = culture;
 
             Assert.Equal("Sequence Assay_1", run.SelectSingleNode("SequenceFile").InnerText);
             var content = new XmlDocument();
@@ -190,7 +196,7 @@ namespace Thermo.Chromeleon.WatsonGateway.Tests
             string[] injections = sequence.SelectNodes("Injection").Cast<XmlElement>()
                 .Select(i => string.Join("|", new[] { "Name", "InjectionType", "InjectionVolume", "DilutionFactor", "ConcentrationLevel", "Position" }.Select(i.GetAttribute)))
                 .ToArray();
-            Assert.Equal(new[] { "STD-1|Standard|2.5|2|L1|G:B3", "QC-1|QualityControl|2.5|1|L2|B:A1", "BLK-1|Blank|2.5|0||G:A4" }, injections);
+            Assert.Equal(new[] { "STD-1|Standard|2.5|2|L1|G:B3", "QC-1|QualityControl|2.5|0.5|L2|B:A1", "BLK-1|Blank|2.5|0||G:A4", "Injection 4|Blank||||" }, injections);
         }
 
         [Theory]
@@ -198,6 +204,8 @@ namespace Thermo.Chromeleon.WatsonGateway.Tests
         [InlineData(null, "", LC1, "Please enter a positive number")]
         [InlineData(null, "0", LC1, "Please enter a positive number")]
         [InlineData(null, "2.5", "Instrument LC3 on is2", "Please select an instrument that is associated with the Workflow.")]
+        [InlineData("0.5", "2.5", LC1, "Sample dilution is not a number")]
+        [InlineData(null, "2.5", "Instrument LC2 on is1", "The instrument could not be connected or controlled.")]
         public void CreateStep3RefusesWhatCannotBeMade(string dropped, string injectionVolume, string instrument, string error)
         {
             var gateway = new ChromeleonGateway();
@@ -217,8 +225,23 @@ namespace Thermo.Chromeleon.WatsonGateway.Tests
             Call(gateway.RequestresultMethodXML, ref xml, true);
             Assert.Contains("StudyName=\"S1\"", xml);
 
+            // XML that the schema refuses, or a missing schema, gives the caller's XML back.
             xml = "<LIML><Run Study='S1' /></LIML>";
             Assert.False(gateway.RequestresultMethodXML(ref xml));
+            Assert.Equal("<LIML><Run Study='S1' /></LIML>", xml);
+
+            string schema = Path.Combine(Path.GetDirectoryName(typeof(ChromeleonGateway).Assembly.Location), "LIML.xsd");
+            File.Move(schema, schema + ".moved");
+            try
+            {
+                xml = Request("S1", "7");
+                Assert.False(new ChromeleonGateway().RequestresultMethodXML(ref xml));
+                Assert.Equal(Request("S1", "7"), xml);
+            }
+            finally
+            {
+                File.Move(schema + ".moved", schema);
+            }
         }
 
         [Fact]

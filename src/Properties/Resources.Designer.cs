@@ -57,6 +57,15 @@ namespace Thermo.Chromeleon.WatsonGateway.Properties {
     }
     
     /// <summary>
+    ///   Looks up a localized string similar to Sample dilution is not a number.
+    /// </summary>
+    internal static string DilutionInvalid {
+      get {
+        return ResourceManager.GetString("DilutionInvalid", resourceCulture);
+      }
+    }
+    
+    /// <summary>
     ///   Looks up a localized string similar to Please enter a positive number.
     /// </summary>
     internal static string InjectionVolumeInvalid {
@@ -80,6 +89,15 @@ namespace Thermo.Chromeleon.WatsonGateway.Properties {
     internal static string InstrumentFormat {
       get {
         return ResourceManager.GetString("InstrumentFormat", resourceCulture);
+      }
+    }
+    
+    /// <summary>
+    ///   Looks up a localized string similar to The instrument could not be connected or controlled..
+    /// </summary>
+    internal static string InstrumentNotAvailable {
+      get {
+        return ResourceManager.GetString("InstrumentNotAvailable", resourceCulture);
       }
     }
     

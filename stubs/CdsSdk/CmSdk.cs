@@ -12,7 +12,8 @@
 //     <DataVault Name="Vault1">                     <!-- Folder, Workflow and Sequence nest in vaults and folders -->
 //       <Folder Name="Methods">
 //         <!-- Instruments: the names of its instruments; Components: its processing method's components;
-//              Channel: the default channel; SequenceFolder: folder path in the vault for new sequences -->
+//              Channel: the default channel; SequenceFolder: folder path in the vault for new sequences;
+//              Blanks: the number of blank injections that its sequences end with (default 0) -->
 //         <Workflow Name="Assay" Instruments="LC1,LC2" Components="A,B" Channel="UV_1" SequenceFolder="Data" />
 //       </Folder>
 //       <Folder Name="Recycle Bin" RecycleBin="true" />

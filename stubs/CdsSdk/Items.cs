@@ -274,11 +274,16 @@ namespace Thermo.Chromeleon.Sdk.Common
             XmlElement created = m_Element.OwnerDocument.CreateElement("Sequence");
             created.SetAttribute("Name", Name + "_" + number);
             created.SetAttribute("DefaultChannel", m_Element.GetAttribute("Channel"));
-            for (int i = 1; i <= context.NumberOfSamples; i++)
+            int.TryParse(m_Element.GetAttribute("Blanks"), out int blanks);
+            for (int i = 1; i <= context.NumberOfSamples + blanks; i++)
             {
                 XmlElement injection = (XmlElement)created.AppendChild(m_Element.OwnerDocument.CreateElement("Injection"));
                 injection.SetAttribute("Name", "Injection " + i);
                 injection.SetAttribute("Components", m_Element.GetAttribute("Components"));
+                if (i > context.NumberOfSamples)
+                {
+                    injection.SetAttribute("InjectionType", "Blank");
+                }
             }
 
             folder.AppendChild(created);

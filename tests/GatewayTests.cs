@@ -182,10 +182,17 @@ namespace Thermo.Chromeleon.WatsonGateway.Tests
             // The user types the injection volume in their culture; the dilutions are XML data.
             CultureInfo culture = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
-            var gateway = new ChromeleonGateway();
-            string xml = CreateUpToStep3(gateway, "2,5");
-            XmlElement run = Call(gateway.SubmitSequenceXML, ref xml, true);
-            Thread.CurrentThread.CurrentCulture = culture;
+            XmlElement run;
+            try
+            {
+                var gateway = new ChromeleonGateway();
+                string xml = CreateUpToStep3(gateway, "2,5");
+                run = Call(gateway.SubmitSequenceXML, ref xml, true);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
 
             Assert.Equal("Sequence Assay_1", run.SelectSingleNode("SequenceFile").InnerText);
             var content = new XmlDocument();

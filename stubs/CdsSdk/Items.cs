@@ -238,8 +238,9 @@ namespace Thermo.Chromeleon.Sdk.Common
 
         /// <summary>
         /// Makes a sequence with a unique name in the workflow's folder for new sequences, with one
-        /// injection a sample and the workflow's components and channel. It is written to the content
-        /// file when the ambient transaction commits, else at once, and dropped when it rolls back.
+        /// injection a sample, then the workflow's blanks, and its components and channel. It is written
+        /// to the content file when the ambient transaction commits, else at once, and dropped when it
+        /// rolls back.
         /// </summary>
         public ISequenceCreationResult TryCreateSequence(ISequenceCreationContext context, out ISequence sequence)
         {

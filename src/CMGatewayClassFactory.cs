@@ -34,7 +34,7 @@ namespace Thermo.Chromeleon.WatsonGateway
             }
 
             // right now only support returning IChromeleonGateway, IUnknown and IDispatch
-            if (riid == new Guid("AFEC6248-346F-47CD-98ED-73D6948EF4BC") ||
+            if (riid == new Guid(ChromeleonGateway.ClassId) ||
                 riid == new Guid("00020400-0000-0000-C000-000000000046") || /* IDispatch */
                 riid == new Guid("00000000-0000-0000-C000-000000000046") /* IUnknown */)
             {

@@ -6,7 +6,7 @@ namespace Thermo.Chromeleon.WatsonGateway
   /// <summary>
   /// Interface of the main COM object class of the server.
   /// </summary>
-  [Guid("938C3C64-0A31-48E7-A53B-A7312CBAFBC2")]
+  [Guid(ChromeleonGateway.InterfaceId)]
   [ComVisible(true)]
   public interface IChromeleonGateway
   {

@@ -185,7 +185,7 @@ namespace Thermo.Chromeleon.WatsonGateway
             m_AutoSamplerNodes = m_AutoSamplerFormatDoc.GetElementsByTagName("Autosampler");
             // A formats file with no Autosampler elements counts as a failed load, so callers
             // treat an empty file the same as an unreadable one.
-            return m_AutoSamplerNodes.Count > 0 ? true : false;
+            return m_AutoSamplerNodes.Count > 0;
         }
 
         /// <summary>
@@ -449,8 +449,7 @@ namespace Thermo.Chromeleon.WatsonGateway
             catch (Exception e)
             {
                 ErrorMsg = "Error formatting plate position values. " + e.Message;
-                plateIDString = string.Empty;
-                return plateIDString;
+                return string.Empty;
             }
         }
 

@@ -507,7 +507,7 @@ namespace Thermo.Chromeleon.WatsonGateway
                 {
                     LogErrorMessage(Resources.NotLoggedOn);
                     return false;
-                };
+                }
 
                 // Sequences are found by the LIMS study name and ID; since the ID may not be
                 // unique, several sequences can be listed.

@@ -521,7 +521,7 @@ namespace Thermo.Chromeleon.WatsonGateway
         {
             try
             {
-                s_Log.DebugFormat("Assigning type: {0}", sample.InjectionType.ToString());
+                s_Log.DebugFormat("Assigning type: {0}", sample.InjectionType);
                 inj.InjectionType = sample.InjectionType;
             }
             catch (Exception ex)
@@ -599,17 +599,12 @@ namespace Thermo.Chromeleon.WatsonGateway
             {
                 try
                 {
-                    if (child is ISequence)
+                    if (child is ISequence seq)
                     {
-                        ISequence seq = child as ISequence;
                         if (seq.CustomFields.Contains(WATSON_STUDY) && seq.CustomFields.Contains(WATSON_RUN))
                         {
-                            var wStudyCF = seq.CustomFields[WATSON_STUDY];
-                            var wRunCF = seq.CustomFields[WATSON_RUN];
-                            if (wStudyCF is IStringCustomField && wRunCF is IStringCustomField)
+                            if (seq.CustomFields[WATSON_STUDY] is IStringCustomField wStudy && seq.CustomFields[WATSON_RUN] is IStringCustomField wRun)
                             {
-                                IStringCustomField wStudy = wStudyCF as IStringCustomField;
-                                IStringCustomField wRun = wRunCF as IStringCustomField;
                                 if (wStudy.Value.Equals(studyName) && wRun.Value.Equals(runNumber))
                                 {
                                     // Server "srv1" with path "/DV/F/Seq1" gives "SRV1\DV\F\Seq1".
@@ -621,11 +616,11 @@ namespace Thermo.Chromeleon.WatsonGateway
                         }
                     }
 
-                    if (child is IFolder)
+                    if (child is IFolder subFolder)
                     {
                         // Recursing through nested folders covers the whole vault tree. Errors are
                         // handled per child.
-                        SearchForSequences(child as IParentItem, studyName, runNumber);
+                        SearchForSequences(subFolder, studyName, runNumber);
                     }
                 }
                 catch (Exception ex)

@@ -76,7 +76,7 @@ namespace Thermo.Chromeleon.WatsonGateway
       // The dilution is XML data, so it is read with the invariant culture; one that is not a
       // number sets the error.
       if(!xmlSampleNode.XmlGetElementByName("Dilution", out positionElement))
-        DilutionFactor = Convert.ToDouble(0);
+        DilutionFactor = 0;
       else if(!Double.TryParse(positionElement.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out DilutionFactor))
         errorMsg = Resources.DilutionInvalid;
       Level = xmlSampleNode.XmlGetElementByName("Level", out positionElement)

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Xml;
 
@@ -75,7 +74,7 @@ namespace Thermo.Chromeleon.WatsonGateway
       runElement.AppendChild(idtypeElem);
       idtypeElem.InnerText = IDType;
       // Priority is always "1".
-      idtypeElem.SetAttribute("Priority", Convert.ToString(1));
+      idtypeElem.SetAttribute("Priority", "1");
     }
 
     internal static XmlElement XmlAddSample(this XmlElement runElement, string sampleName, string sampleType, string limsName, string id, string acquistionDate)

@@ -462,8 +462,8 @@ namespace Thermo.Chromeleon.WatsonGateway
         private string MapToAlpha(string input)
         {
             // Index 0 maps to "_" so that 1 is "A" and 26 is "Z"; for example "3" gives "C".
-            List<char> testList = new List<char>();
-            testList.AddRange("_ABCDEFGHIJKLMNOPQRSTUVWXYZ".ToCharArray());
+            List<char> alphabet = new List<char>();
+            alphabet.AddRange("_ABCDEFGHIJKLMNOPQRSTUVWXYZ".ToCharArray());
 
             // Non-numeric or out-of-range input gives an empty string instead of throwing, so a
             // bad value only blanks its token.
@@ -471,7 +471,7 @@ namespace Thermo.Chromeleon.WatsonGateway
             {
                 if (value >= 0 && value <= 26)
                 {
-                    return testList[value].ToString();
+                    return alphabet[value].ToString();
                 }
             }
 

@@ -138,9 +138,9 @@ namespace Thermo.Chromeleon.WatsonGateway
                 // an empty list rather than an error.
                 try
                 {
-                    var altInstrList = new List<IInstrument> { m_Instruments[instrName] };
+                    var instrumentList = new List<IInstrument> { m_Instruments[instrName] };
 
-                    foreach (IWorkflow workflow in vault.GetWorkflows(altInstrList))
+                    foreach (IWorkflow workflow in vault.GetWorkflows(instrumentList))
                     {
                         // Server "lab1", vault "DV" and workflow "Assay" give "LAB1\DV\Assay". A
                         // duplicate key throws, which skips the rest of that vault.
@@ -218,7 +218,7 @@ namespace Thermo.Chromeleon.WatsonGateway
                 throw new Exception(Resources.NoWorkflow);
             }
 
-            IWorkflow workflow = GetWorkflows(m_Workflows[eWorkflow]);
+            IWorkflow workflow = GetWorkflow(m_Workflows[eWorkflow]);
 
             // An instrument name not listed by GetInstrumentList throws KeyNotFoundException,
             // which is not caught here.
@@ -451,7 +451,7 @@ namespace Thermo.Chromeleon.WatsonGateway
 
         protected virtual IEnumerable<IDataVaultServer> DataVaultServers => CmSdk.GetItemFactory().DataVaultServers;
 
-        protected virtual IWorkflow GetWorkflows(Uri workflowUri)
+        protected virtual IWorkflow GetWorkflow(Uri workflowUri)
         {
             if (!CmSdk.GetItemFactory().TryGetItem(workflowUri, out IWorkflow workflow))
             {

@@ -55,14 +55,14 @@ namespace Thermo.Chromeleon.WatsonGateway
       }
 
       // WatsonLIMS should pass in plate name, row, column for 96 well
-      XmlElement positionElement;
+      XmlElement childElement;
       // The search covers descendants at any depth and uses the first Plate found.
-      if(xmlSampleNode.XmlGetElementByName("Plate", out positionElement))
+      if(xmlSampleNode.XmlGetElementByName("Plate", out childElement))
       {
-        string plateNumber = positionElement.GetAttribute("PlateNumber");
-        string rowNumber = positionElement.GetAttribute("RowNumber");
-        string colNumber = positionElement.GetAttribute("ColNumber");
-        string orderNumber = positionElement.GetAttribute("OrderNumber");
+        string plateNumber = childElement.GetAttribute("PlateNumber");
+        string rowNumber = childElement.GetAttribute("RowNumber");
+        string colNumber = childElement.GetAttribute("ColNumber");
+        string orderNumber = childElement.GetAttribute("OrderNumber");
         Position = asf.FormatForPlate(asf.SelectedPlateFormat, plateNumber, rowNumber, colNumber, orderNumber);
       }
       else
@@ -75,12 +75,12 @@ namespace Thermo.Chromeleon.WatsonGateway
 
       // The dilution is XML data, so it is read with the invariant culture; one that is not a
       // number sets the error.
-      if(!xmlSampleNode.XmlGetElementByName("Dilution", out positionElement))
+      if(!xmlSampleNode.XmlGetElementByName("Dilution", out childElement))
         DilutionFactor = 0;
-      else if(!Double.TryParse(positionElement.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out DilutionFactor))
+      else if(!Double.TryParse(childElement.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out DilutionFactor))
         errorMsg = Resources.DilutionInvalid;
-      Level = xmlSampleNode.XmlGetElementByName("Level", out positionElement)
-                ? positionElement.InnerText
+      Level = xmlSampleNode.XmlGetElementByName("Level", out childElement)
+                ? childElement.InnerText
                 : String.Empty;
     }
   }
